@@ -11,6 +11,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo
         public static string SystemName2All => "ZENDATRAAll_Plugin.ReviewsIo";
         public static string SystemName3 => "MelveVo.ReviewsIoPlugin";
         public static string Folder => "MelveVo.Plugin.Misc.ReviewsIo";
+        public static string ResourceNameUninstall => "Admin.MelveVo.Plugin.Misc.ReviewsIo.";
         public static DateTime NopCommerceReleaseDate => new DateTime(2025, 10, 20);
     }
 }

@@ -36,6 +36,9 @@ public static class ReviewsIoDefaults
     public const int MaxOrdersPerBulkUpload = 500;
     public const int MaxCollectedMessages = 20;
     public const int MaxSkusPerRatingRequest = 50;
+    public const string OrderCompletedEmailSubjectPrefix = "Order #";
+    public const string OrderCompletedEmailSubjectSuffix = " has been completed";
+    public const string MerchantReplyTo = "Reviews.io merchant";
 
     public const int RatingErrorCacheMinutes = 5;
     public const string TokenStoreId = "{STORE_ID}";
@@ -44,8 +47,8 @@ public static class ReviewsIoDefaults
     public const string TokenElementId = "{ELEMENT_ID}";
 
     public const string CachePrefix = "MelveVo.ReviewsIo.";
-    public static CacheKey ProductRatingCacheKey => new(CachePrefix + "ProductRating.{0}");
-    public static CacheKey ProductRatingErrorCacheKey => new(CachePrefix + "ProductRatingError.{0}");
+    public static CacheKey ProductRatingCacheKey => new(CachePrefix + "ProductRating.{0}.{1}");
+    public static CacheKey ProductRatingErrorCacheKey => new(CachePrefix + "ProductRatingError.{0}.{1}");
 
     public static string GetApiBaseUrl(ReviewsIoRegion region)
     {

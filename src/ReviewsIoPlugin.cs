@@ -24,7 +24,7 @@ public class ReviewsIoPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
     public override string GetConfigurationPageUrl()
     {
-        return _webHelper.GetStoreLocation() + "Admin/ReviewsIo/Configure";
+        return _webHelper.GetStoreLocation() + "Admin/ReviewsIoSettings/Configure";
     }
 
     public Task<IList<string>> GetWidgetZonesAsync()

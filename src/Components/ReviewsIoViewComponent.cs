@@ -84,7 +84,7 @@ public class ReviewsIoViewComponent : NopViewComponent
     }
 
     private string ResolveView(string name)
-        => PluginLog.Folder + "ResourceFiles/" + name + ".cshtml";
+        => PluginLog.Folder + "/ResourceFiles/" + name + ".cshtml";
 
     private static bool Equals(string a, string b)
         => !string.IsNullOrWhiteSpace(b) && a.Equals(b, StringComparison.InvariantCultureIgnoreCase);

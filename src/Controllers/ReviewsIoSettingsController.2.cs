@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Services.Configuration;
+using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions;
 using Nop.Web.Framework.Mvc.Filters;
@@ -15,6 +16,8 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
 {
 	public partial class ReviewsIoSettingsController : BaseAdminController
 	{
+		[HttpGet]
+		[CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
 		public async Task<IActionResult> Configure()
 		{
 			await InstallLocaleResources.UpdateAsync();
@@ -24,10 +27,10 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
 			ConfigureModel model = reviewsIoSettings.ToSettingsModel<ConfigureModel>();
 			model.ActiveStoreScopeConfiguration = storeScope;
 
-			model.LicenseStatus = await _apiHelper.GetLicenseStatusAsync();
+			model.LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync();
 
-			model.StoreUrl = await _apiHelper.GetStoreUrlAsync();
-			model.TrialPeriodEnd = _apiHelper.GetTrialPeriodEnd();
+			model.StoreUrl = await _testDataPlugin.GetStoreUrlAsync();
+			model.TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd();
 
 			model.MicrodataEnabledWarning = (await _settingService.LoadSettingAsync<Nop.Core.Domain.Seo.SeoSettings>(storeScope)).MicrodataEnabled;
 
@@ -42,12 +45,12 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
 
 			IList<string> availableWidgetZones = await GetAvailableWidgetZonesAsync("all");
 
-			model.AvailableWidgetZoneStarRatingProductPages = GetAvailableWidgetZonesFiltered(availableWidgetZones, "productpage", reviewsIoSettings.WidgetZoneStarRatingProductPage);
-			model.AvailableWidgetZoneStarRatingProductBoxs = GetAvailableWidgetZonesFiltered(availableWidgetZones, "productbox", reviewsIoSettings.WidgetZoneStarRatingProductBox);
-			model.AvailableWidgetZoneProductReviews = GetAvailableWidgetZonesFiltered(availableWidgetZones, "productpage", reviewsIoSettings.WidgetZoneProductReviews);
+			model.AvailableWidgetZoneStarRatingProductPages = BuildFileSelectList(availableWidgetZones, "productdetails", reviewsIoSettings.WidgetZoneStarRatingProductPage);
+			model.AvailableWidgetZoneStarRatingProductBoxs = BuildFileSelectList(availableWidgetZones, "productbox", reviewsIoSettings.WidgetZoneStarRatingProductBox);
+			model.AvailableWidgetZoneProductReviews = BuildFileSelectList(availableWidgetZones, "productdetails", reviewsIoSettings.WidgetZoneProductReviews);
 			//Leaving out the type so user can decide rather then limiting
-			model.AvailableWidgetZoneCarousel = GetAvailableWidgetZonesFiltered(availableWidgetZones, null, reviewsIoSettings.WidgetZoneCarousel);
-			model.AvailableWidgetZoneBadge = GetAvailableWidgetZonesFiltered(availableWidgetZones, null, reviewsIoSettings.WidgetZoneBadge);
+			model.AvailableWidgetZoneCarousel = BuildFileSelectList(availableWidgetZones, null, reviewsIoSettings.WidgetZoneCarousel);
+			model.AvailableWidgetZoneBadge = BuildFileSelectList(availableWidgetZones, null, reviewsIoSettings.WidgetZoneBadge);
 
 			if (storeScope > 0)
 			{

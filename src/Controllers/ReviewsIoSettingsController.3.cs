@@ -14,7 +14,6 @@ using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Areas.Admin.Infrastructure.Mapper.Extensions;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
-using Nop.Web.Framework.Extensions;
 using Nop.Web.Framework.Models.Cms;
 using Nop.Web.Framework.Mvc.Filters;
 using MelveVo.Plugin.Misc.ReviewsIo.Models;
@@ -37,26 +36,26 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
             ReviewsIoSettings settings = await _settingService.LoadSettingAsync<ReviewsIoSettings>(storeScope);
             settings = model.ToSettings(settings);
 
-            settings.Region = ClearEnum(model.Region, ReviewsIoRegion.ReviewsIo);
-            settings.ProductKey = ClearEnum(model.ProductKey, ProductKey.Sku);
-            settings.InvitationMethod = ClearEnum(model.InvitationMethod, InvitationMethod.BccEmail);
-            settings.UploadOrderMode = ClearEnum(model.UploadOrderMode, UploadOrderMode.Automatically);
-            settings.InvitationTrigger = ClearEnum(model.InvitationTrigger, InvitationTrigger.OrderPaid);
-            settings.CarouselType = ClearEnum(model.CarouselType, CarouselType.Default);
-            settings.CarouselReviewType = ClearEnum(model.CarouselReviewType, CarouselReviewType.Company);
-            settings.FloatingPosition = ClearEnum(model.FloatingPosition, FloatingPosition.Right);
-            settings.StoreId = Clear(model.StoreId);
-            settings.ApiKey = Clear(model.ApiKey);
-            settings.BccEmail = Clear(model.BccEmail);
-            settings.SerialNumber = Clear(model.SerialNumber);
-            settings.TemplateId = Clear(model.TemplateId);
-            settings.FloatingWidgetId = Clear(model.FloatingWidgetId);
+            settings.Region = ParseSelectEnum(model.Region, ReviewsIoRegion.ReviewsIo);
+            settings.ProductKey = ParseSelectEnum(model.ProductKey, ProductKey.Sku);
+            settings.InvitationMethod = ParseSelectEnum(model.InvitationMethod, InvitationMethod.BccEmail);
+            settings.UploadOrderMode = ParseSelectEnum(model.UploadOrderMode, UploadOrderMode.Automatically);
+            settings.InvitationTrigger = ParseSelectEnum(model.InvitationTrigger, InvitationTrigger.OrderPaid);
+            settings.CarouselType = ParseSelectEnum(model.CarouselType, CarouselType.Default);
+            settings.CarouselReviewType = ParseSelectEnum(model.CarouselReviewType, CarouselReviewType.Company);
+            settings.FloatingPosition = ParseSelectEnum(model.FloatingPosition, FloatingPosition.Right);
+            settings.StoreId = ParseTrimmedString(model.StoreId);
+            settings.ApiKey = ParseTrimmedString(model.ApiKey);
+            settings.BccEmail = ParseTrimmedString(model.BccEmail);
+            settings.SerialNumber = ParseTrimmedString(model.SerialNumber);
+            settings.TemplateId = ParseTrimmedString(model.TemplateId);
+            settings.FloatingWidgetId = ParseTrimmedString(model.FloatingWidgetId);
             settings.StarRatingText = model.StarRatingText ?? "";
-            settings.CustomCodeStarRating = Clear(model.CustomCodeStarRating);
-            settings.CustomCodeProductReviews = Clear(model.CustomCodeProductReviews);
-            settings.CustomCodeCarousel = Clear(model.CustomCodeCarousel);
-            settings.CustomCodeBadge = Clear(model.CustomCodeBadge);
-            settings.CustomCodeFloating = Clear(model.CustomCodeFloating);
+            settings.CustomCodeStarRating = ParseTrimmedString(model.CustomCodeStarRating);
+            settings.CustomCodeProductReviews = ParseTrimmedString(model.CustomCodeProductReviews);
+            settings.CustomCodeCarousel = ParseTrimmedString(model.CustomCodeCarousel);
+            settings.CustomCodeBadge = ParseTrimmedString(model.CustomCodeBadge);
+            settings.CustomCodeFloating = ParseTrimmedString(model.CustomCodeFloating);
             settings.InvitationDelayDays = Math.Clamp(model.InvitationDelayDays, 0, 90);
             settings.ProductReviewsPerPage = Math.Clamp(model.ProductReviewsPerPage, 1, 50);
             settings.RichSnippetsCacheMinutes = Math.Clamp(model.RichSnippetsCacheMinutes, 5, 1440);
@@ -66,12 +65,12 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
             settings.BadgeStarsColor = SanitizeHexColor(model.BadgeStarsColor, "#F4C542");
             settings.FloatingPrimaryColor = SanitizeHexColor(model.FloatingPrimaryColor, "#F4C542");
 
-            IList<string> allowedWidgetZones = await GetAllowedWidgetZonesAsync("star-rating");
-            settings.WidgetZoneStarRatingProductPage = PickWidgetZone(model.WidgetZoneStarRatingProductPage, allowedWidgetZones);
-            settings.WidgetZoneStarRatingProductBox = PickWidgetZone(model.WidgetZoneStarRatingProductBox, allowedWidgetZones);
-            settings.WidgetZoneProductReviews = PickWidgetZone(model.WidgetZoneProductReviews, allowedWidgetZones);
-            settings.WidgetZoneCarousel = PickWidgetZone(model.WidgetZoneCarousel, allowedWidgetZones);
-            settings.WidgetZoneBadge = PickWidgetZone(model.WidgetZoneBadge, allowedWidgetZones);
+            IList<string> allowedWidgetZones = await GetAvailableWidgetZonesAsync("all");
+            settings.WidgetZoneStarRatingProductPage = ParseSelectString(model.WidgetZoneStarRatingProductPage, allowedWidgetZones);
+            settings.WidgetZoneStarRatingProductBox = ParseSelectString(model.WidgetZoneStarRatingProductBox, allowedWidgetZones);
+            settings.WidgetZoneProductReviews = ParseSelectString(model.WidgetZoneProductReviews, allowedWidgetZones);
+            settings.WidgetZoneCarousel = ParseSelectString(model.WidgetZoneCarousel, allowedWidgetZones);
+            settings.WidgetZoneBadge = ParseSelectString(model.WidgetZoneBadge, allowedWidgetZones);
 
             #region Simple settings
 
@@ -146,18 +145,8 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
             await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
             await _staticCacheManager.RemoveByPrefixAsync(NopMessageDefaults.EmailTemplateCacheKey);
             await _staticCacheManager.RemoveByPrefixAsync(WidgetModelDefaults.WidgetPrefixCacheKey);
-            await _reviewsIoService.RefreshRegisterAsync();
+            await _testDataPlugin.RefreshRegisterAsync();
 
-            string bccBody = await _localizationService.GetResourceAsync(
-                ReviewsIoDefaults.LocalizationPrefix + "bcc_email_body");
-            UpdateBccEmailTemplate(bccBody, true);
-
-            if (!string.IsNullOrEmpty(settings.BccEmail) && !CommonHelper.IsValidEmail(settings.BccEmail))
-            {
-                string companyAdvertBody = await _localizationService.GetResourceAsync(
-                    ReviewsIoDefaults.LocalizationPrefix + "messages.email_body_company_advert");
-                UpdateCompanyAdvertTemplate(companyAdvertBody, true);
-            }
 
             return await Configure();
         }

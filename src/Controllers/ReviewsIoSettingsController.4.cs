@@ -11,17 +11,20 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
 {
     public partial class ReviewsIoSettingsController : BaseAdminController
     {
+        private static readonly System.Text.RegularExpressions.Regex hexColorRegex =
+            new(@"^#?([0-9a-fA-F]{3}|[0-9a-fA-F]{6})$");
+
         private async Task LogDebugMessageAsync(string message)
         {
             if (!_showDebugInfo)
                 return;
 
-            await _pluginLog.LogMessageAsync(message);
+            await zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task ShowLicenceMessageAsync()
         {
-            var result = await _licenceService.GetMessageAboutLicenceAsync();
+            var result = await _testDataPlugin.GetMessageAboutLicenceAsync();
             if (!string.IsNullOrEmpty(result))
             {
                 ShowErrorNotification(result, true);
@@ -113,6 +116,28 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
                 await _logger.ErrorAsync(ex.Message, ex);
             }
             return values;
+        }
+
+        private Task<IList<string>> GetAvailableWidgetZonesAsync(string name)
+        {
+            return ReadXmlTextValuesAsync($"/WidgetZones.{name}.xml");
+        }
+
+        private async Task PrepareNotificationsAsync()
+        {
+            await ShowLicenceMessageAsync();
+            await GetDebug();
+        }
+
+        private static string GetViewPath(string name)
+        {
+            return $"{PluginLog.Folder}/Views/{name}.cshtml";
+        }
+
+        private static string SanitizeHexColor(string raw, string fallback)
+        {
+            var v = ParseTrimmedString(raw);
+            return hexColorRegex.IsMatch(v) ? (v.StartsWith('#') ? v : "#" + v) : fallback;
         }
     }
 }

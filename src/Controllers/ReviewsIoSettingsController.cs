@@ -221,127 +221,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
             return string.IsNullOrWhiteSpace(raw) ? "" : raw.Trim();
         }
 
-        private async Task ShowBulkUploadResultAsync(ReviewsIoBulkUploadResult uploadResult,
-            string resourcePrefix = "Admin.MelveVo.Plugin.Misc.ReviewsIo.Settings.UploadAllOrders.")
-        {
-            var result = await _localizationService.GetResourceAsync($"{resourcePrefix}Result");
-            ShowSuccessNotification(string.Format(result, uploadResult.Found, uploadResult.Eligible,
-                uploadResult.Sent, uploadResult.WouldSend, uploadResult.SkippedAlreadySent,
-                uploadResult.SkippedNoEmail, uploadResult.SkippedNotEligible, uploadResult.Failed));
-        }
-
         #endregion
-
-        [HttpGet]
-        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
-        public async Task<IActionResult> Configure()
-        {
-            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-
-            var reviewsIoSettings = await _settingService.LoadSettingAsync<ReviewsIoSettings>(storeScope);
-            var model = reviewsIoSettings.ToSettingsModel();
-
-            model.ApiKey = _reviewsIoHelper.HasApiKey(reviewsIoSettings)
-                ? _reviewsIoHelper.MaskApiKey(reviewsIoSettings.ApiKey)
-                : "";
-
-            model.TrialMode = _reviewsIoHelper.IsInTestMode(reviewsIoSettings);
-            model.TrialSettingsController = _testDataPlugin.ExtendTestMode(reviewsIoSettings);
-
-            await model.PopulateAvailableFiles(async x => await GetFilesAsync(x));
-            await model.PopulateSelectList(_localizationService,
-                async x => await GetSelectListItemsAsync(x));
-
-            return View("~/Plugins/Misc.ReviewsIo/Views/ReviewsIo.cshtml", model);
-        }
-
-        [HttpPost]
-        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
-        public async Task<IActionResult> Configure(ConfigureModel model, IFormCollection form)
-        {
-            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-
-            var settings = await _settingService.LoadSettingAsync<ReviewsIoSettings>(storeScope);
-
-            var resultReviewsIoSettings = new ReviewsIoSettings();
-
-            resultReviewsIoSettings.showDebugInfo =
-                model.ShowDebugInfo;
-            resultReviewsIoSettings.SendInvitationsEnabled =
-                model.SendInvitationsEnabled;
-            resultReviewsIoSettings.DelayDays = model.DelayDays;
-            resultReviewsIoSettings.DaysToLeaveReview = model.DaysToLeaveReview;
-            resultReviewsIoSettings.SendSmsInvites = model.SendSmsInvites;
-            resultReviewsIoSettings.GdprApplies = model.GdprApplies;
-            resultReviewsIoSettings.GdprSource = model.GdprSource;
-            resultReviewsIoSettings.TriggerLimitCountryEnabled =
-                model.TriggerLimitCountryEnabled;
-            resultReviewsIoSettings.TriggerLimitOnlyIncludedCountries =
-                model.TriggerLimitOnlyIncludedCountries;
-            resultReviewsIoSettings.TriggerLimitDedupeByEmail =
-                model.TriggerLimitDedupeByEmail;
-            resultReviewsIoSettings.TriggerLimitCountries =
-                (model.TriggerLimitCountries ?? "")
-                .Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(x => x.Trim().ToUpperInvariant())
-                .Where(x => x.Length > 0)
-                .Distinct()
-                .ToList();
-            resultReviewsIoSettings.TriggerLimitDedupeSameProductSameEmail =
-                model.TriggerLimitDedupeSameProductSameEmail;
-            resultReviewsIoSettings.ReviewsSource =
-                model.ReviewsSource;
-            resultReviewsIoSettings.TriggerSendOrderStatusId =
-                model.TriggerSendOrderStatusId;
-            resultReviewsIoSettings.TriggerSendOrderPaymentStatusId =
-                model.TriggerSendOrderPaymentStatusId;
-            resultReviewsIoSettings.TriggerSendOrderShippingStatusId =
-                model.TriggerSendOrderShippingStatusId;
-            resultReviewsIoSettings.TriggerSendRequireOrderCompleted =
-                model.TriggerSendRequireOrderCompleted;
-            resultReviewsIoSettings.ProductReviewMinimumRating =
-                model.ProductReviewMinimumRating;
-            resultReviewsIoSettings.ProductReviewAutoApprove =
-                model.ProductReviewAutoApprove;
-            resultReviewsIoSettings.ServiceReviewAutoPublish =
-                model.ServiceReviewAutoPublish;
-            resultReviewsIoSettings.IncentiveOrderThreshold =
-                model.IncentiveOrderThreshold;
-            resultReviewsIoSettings.IncentiveMinimumSpend =
-                model.IncentiveMinimumSpend;
-            resultReviewsIoSettings.IncentiveAmount =
-                model.IncentiveAmount;
-            resultReviewsIoSettings.IncentiveAccountRequired =
-                model.IncentiveAccountRequired;
-            resultReviewsIoSettings.IncentiveDiscountPercent =
-                model.IncentiveDiscountPercent;
-            resultReviewsIoSettings.IncentiveExpiryDays =
-                model.IncentiveExpiryDays;
-            resultReviewsIoSettings.IncentiveCustomerGroup =
-                model.IncentiveCustomerGroup;
-            resultReviewsIoSettings.IncentiveRestriction =
-                model.IncentiveRestriction;
-            resultReviewsIoSettings.IncentiveRestrictedSelections =
-                model.IncentiveRestrictedSelections;
-            resultReviewsIoSettings.IncentiveProducts =
-                model.IncentiveProducts;
-            resultReviewsIoSettings.IncentiveCategories =
-                model.IncentiveCategories;
-            resultReviewsIoSettings.IncentiveDiscountType =
-                model.IncentiveDiscountType;
-            resultReviewsIoSettings.IncentiveCountryRestriction =
-                model.IncentiveCountryRestriction;
-            resultReviewsIoSettings.ApiKey = model.ApiKey ?? "";
-
-            resultReviewsIoSettings.new_reviews_count_threshold = model.new_reviews_count_threshold;
-            resultReviewsIoSettings.new_reviews_avg_score_threshold = model.new_reviews_avg_score_threshold;
-            resultReviewsIoSettings.footer_badge_align = model.FooterBadgeAlign;
-
-            await _settingService.SaveSettingAsync(resultReviewsIoSettings);
-            await _settingService.ClearCacheAsync();
-
-            return RedirectToSettings();
-        }
 
         [HttpPost]
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -446,7 +326,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
                 }
                 else
                 {
-                    await ShowBulkUploadResultAsync(uploadResult);
+                    await ShowBulkUploadResultAsync(uploadResult, $"{resourcePrefix}Settings.UploadAllOrders.");
                 }
             }
             catch (Exception ex)

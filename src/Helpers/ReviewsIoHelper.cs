@@ -230,14 +230,14 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
             return null;
         }
 
-        public virtual async Task<(bool Sent, DateTime? Date, string Endpoint)> GetInvitationStateAsync(Order order)
+        public virtual async Task<(bool Sent, DateTime? OnUtc, string ExternalId)> GetInvitationStateAsync(Order order)
         {
             if (order == null)
                 return (false, null, null);
 
-            var sent = await _genericAttributeService.GetAttributeAsync<bool>(order, ReviewsIoDefaults.OrderInvitationSentAttribute);
-            var sentOnRaw = await _genericAttributeService.GetAttributeAsync<string>(order, ReviewsIoDefaults.OrderInvitationSentOnAttribute);
-            var endpoint = await _genericAttributeService.GetAttributeAsync<string>(order, ReviewsIoDefaults.OrderInvitationEndpointAttribute);
+            var sent = await _genericAttributeService.GetAttributeAsync<bool>(order, ReviewsIoDefaults.InvitationSentAttribute);
+            var sentOnRaw = await _genericAttributeService.GetAttributeAsync<string>(order, ReviewsIoDefaults.InvitationSentOnUtcAttribute);
+            var endpoint = await _genericAttributeService.GetAttributeAsync<string>(order, ReviewsIoDefaults.InvitationResultAttribute);
 
             DateTime? sentOnUtc = null;
 
@@ -263,7 +263,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 if (!IsPluginEnabled(settings))
                     return;
 
-                if (settings.UploadOrderMode != UploadOrderMode.Orders)
+                if (settings.UploadOrderMode != UploadOrderMode.Automatically)
                     return;
 
                 if (settings.InvitationTrigger != trigger)
@@ -394,7 +394,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                     $"Reviews.io: product preparation warnings for order {order.Id}: " + string.Join("; ", productWarnings));
             }
 
-            if (!products.Any() && settings.InvitationMethod == InvitationMethod.ApiRequest)
+            if (!products.Any() && settings.InvitationMethod == InvitationMethod.Api)
             {
                 var reason = productWarnings.Any()
                     ? $"No products could be prepared for product key {settings.ProductKey}: {string.Join("; ", productWarnings)}."
@@ -433,15 +433,15 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
             if (!settings.UseLegacyInvitationEndpoints)
             {
-                endpoints.Add(ReviewsIoDefaults.UnifiedInvitationEndpoint);
+                endpoints.Add(ReviewsIoDefaults.InvitationPath);
             }
             else
             {
                 if (settings.LegacySendCompanyInvitation)
-                    endpoints.Add(ReviewsIoDefaults.CompanyInvitationEndpoint);
+                    endpoints.Add(ReviewsIoDefaults.LegacyCompanyInvitationPath);
 
                 if (settings.LegacySendProductInvitation)
-                    endpoints.Add(ReviewsIoDefaults.ProductInvitationEndpoint);
+                    endpoints.Add(ReviewsIoDefaults.LegacyProductInvitationPath);
             }
 
             if (!endpoints.Any())
@@ -468,7 +468,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
             if (!settings.UseLegacyInvitationEndpoints)
             {
-                apiError = ReviewsIoErrorParser.TryGetError(await _httpClient.PostJsonAsync(settings, ReviewsIoDefaults.UnifiedInvitationEndpoint, json));
+                apiError = ReviewsIoErrorParser.TryGetError(await _httpClient.PostJsonAsync(settings, ReviewsIoDefaults.InvitationPath, json));
             }
             else
             {
@@ -484,7 +484,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                         TemplateId = request.TemplateId
                     });
 
-                    var companyResult = ReviewsIoErrorParser.TryGetError(await _httpClient.PostJsonAsync(settings, ReviewsIoDefaults.CompanyInvitationEndpoint, companyJson));
+                    var companyResult = ReviewsIoErrorParser.TryGetError(await _httpClient.PostJsonAsync(settings, ReviewsIoDefaults.LegacyCompanyInvitationPath, companyJson));
 
                     if (companyResult != null)
                         errors.Add("Merchant-reviews: " + companyResult);
@@ -492,7 +492,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
                 if (settings.LegacySendProductInvitation)
                 {
-                    var productResult = ReviewsIoErrorParser.TryGetError(await _httpClient.PostJsonAsync(settings, ReviewsIoDefaults.ProductInvitationEndpoint, json));
+                    var productResult = ReviewsIoErrorParser.TryGetError(await _httpClient.PostJsonAsync(settings, ReviewsIoDefaults.LegacyProductInvitationPath, json));
 
                     if (productResult != null)
                         errors.Add("Product-reviews: " + productResult);
@@ -663,7 +663,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
             await _genericAttributeService.SaveAttributeAsync(
                 order,
-                ReviewsIoDefaults.OrderInvitationLastResultAttribute,
+                ReviewsIoDefaults.InvitationResultAttribute,
                 Truncate(error, 500));
 
             await WriteDebugMessageAsync($"Reviews.io: invitation error for order {order.Id}: {error}");
@@ -679,17 +679,17 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
         {
             await _genericAttributeService.SaveAttributeAsync(
                 order,
-                ReviewsIoDefaults.OrderInvitationSentAttribute,
+                ReviewsIoDefaults.InvitationSentAttribute,
                 true);
 
             await _genericAttributeService.SaveAttributeAsync(
                 order,
-                ReviewsIoDefaults.OrderInvitationSentOnAttribute,
+                ReviewsIoDefaults.InvitationSentOnUtcAttribute,
                 DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
 
             await _genericAttributeService.SaveAttributeAsync(
                 order,
-                ReviewsIoDefaults.OrderInvitationLastResultAttribute,
+                ReviewsIoDefaults.InvitationResultAttribute,
                 Truncate(resultText, 500));
 
             await WriteOrderNoteAsync(order, note);
@@ -801,7 +801,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
             var hasApiKey = !string.IsNullOrWhiteSpace(settings.ApiKey);
             var steps = new List<string>();
 
-            var statsResponse = await _httpClient.GetAsync(settings, ReviewsIoDefaults.StatsPath, false);
+            var statsResponse = await _httpClient.GetAsync(settings, ReviewsIoDefaults.StatsAllPath, false);
             var statsError = ReviewsIoErrorParser.TryGetError(statsResponse);
 
             if (statsError == null)
@@ -819,27 +819,27 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                     steps.Add($"stats parsing ({ex.Message.Shorten(100)})");
                 }
 
-                steps.Add($"{ReviewsIoDefaults.StatsPath} → OK ({statsResponse.StatusCode})");
+                steps.Add($"{ReviewsIoDefaults.StatsAllPath} → OK ({statsResponse.StatusCode})");
             }
             else
             {
-                steps.Add($"{ReviewsIoDefaults.StatsPath} → {statsError.Shorten(200)}");
+                steps.Add($"{ReviewsIoDefaults.StatsAllPath} → {statsError.Shorten(200)}");
             }
 
             string invitationsError = null;
 
             if (hasApiKey)
             {
-                var invitationsResponse = await _httpClient.GetAsync(settings, ReviewsIoDefaults.InvitationsBasePath, true);
+                var invitationsResponse = await _httpClient.GetAsync(settings, ReviewsIoDefaults.ListProductInvitationsPath, true);
                 invitationsError = ReviewsIoErrorParser.TryGetError(invitationsResponse);
 
                 if (invitationsError == null)
                 {
-                    steps.Add($"{ReviewsIoDefaults.InvitationsBasePath} → OK ({invitationsResponse.StatusCode})");
+                    steps.Add($"{ReviewsIoDefaults.ListProductInvitationsPath} → OK ({invitationsResponse.StatusCode})");
                 }
                 else
                 {
-                    steps.Add($"{ReviewsIoDefaults.InvitationsBasePath} → {invitationsError.Shorten(200)}");
+                    steps.Add($"{ReviewsIoDefaults.ListProductInvitationsPath} → {invitationsError.Shorten(200)}");
                 }
             }
 
@@ -870,7 +870,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
             }
             else if (!hasApiKey)
             {
-                steps.Add($"{ReviewsIoDefaults.InvitationsBasePath} → skipped (invitation API key not set)");
+                steps.Add($"{ReviewsIoDefaults.ListProductInvitationsPath} → skipped (invitation API key not set)");
             }
 
             result.Success = statsError == null && invitationsError == null && !invitationSetupError;
@@ -906,7 +906,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
             var result = await _cacheManager.GetAsync(cacheKey, async () =>
             {
-                var response = await _httpClient.GetAsync(settings, ReviewsIoDefaults.ProductRatingsPath + "?sku=" + Uri.EscapeDataString(skuList), false);
+                var response = await _httpClient.GetAsync(settings, ReviewsIoDefaults.ProductRatingBatchPath + "?sku=" + Uri.EscapeDataString(skuList), false);
 
                 if (ReviewsIoErrorParser.TryGetError(response) != null)
                     return null;

@@ -32,7 +32,7 @@ public class AdminMapperConfiguration : Profile, IOrderedMapperProfile
             .ForMember(model => model.UploadOrdersIncludeAlreadySent, mo => mo.Ignore());
 
         foreach (var property in typeof(ConfigureModel).GetProperties()
-                     .Where(p => p.Name.EndsWith("") || p.Name.StartsWith("")))
+                     .Where(p => typeof(ReviewsIoSettings).GetProperty(p.Name) == null))
         {
             settingsToModel.ForMember(property.Name, mo => mo.Ignore());
         }
