@@ -11,9 +11,6 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
 {
     public partial class ReviewsIoSettingsController : BaseAdminController
     {
-        private static readonly System.Text.RegularExpressions.Regex hexColorRegex =
-            new(@"^#?([0-9a-fA-F]{3}|[0-9a-fA-F]{6})$");
-
         private async Task LogDebugMessageAsync(string message)
         {
             if (!_showDebugInfo)

@@ -40,6 +40,9 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
         private static readonly Regex commaSeparatedEmailsRegex =
             new Regex(@"^[^@\s,]+@[^@\s,]+(\s*,\s*[^@\s,]+@[^@\s,]+)*$");
 
+        private static readonly Regex hexColorRegex =
+            new Regex(@"^#?([0-9a-fA-F]{3}|[0-9a-fA-F]{6})$");
+
         private readonly IReviewsIoHelper _reviewsIoHelper;
         private readonly ISettingService _settingService;
         private readonly IStaticCacheManager _staticCacheManager;
