@@ -34,8 +34,11 @@ public class JobTests(HostFixture fixture)
         await fixture.InstallAsync();
     }
 
+    private static string Options(string html, string name) =>
+        Regex.Match(html, $"<select[^>]*name=\"{name}\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
+
     private static string Selected(string html, string name) =>
-        Regex.Match(html, $"<select[^>]*name=\"{name}\"[^>]*>.*?<option selected=\"selected\" value=\"([^\"]*)\"", RegexOptions.Singleline).Groups[1].Value;
+        Regex.Match(Options(html, name), "<option selected=\"selected\" value=\"([^\"]*)\"").Groups[1].Value;
 
     private static string Value(string html, string name) =>
         Regex.Match(html, $"<input[^>]*name=\"{name}\"[^>]*value=\"([^\"]*)\"").Groups[1].Value;
@@ -56,7 +59,8 @@ public class JobTests(HostFixture fixture)
         Assert.Equal("melvevo-demo", Value(html, "StoreId"));
         Assert.Equal("#f8b806", Value(html, "StarRatingColor"));
         Assert.Equal("60", Value(html, "RichSnippetsCacheMinutes"));
-        Assert.Contains("<option value=\"productdetails_bottom\">", html);
+        Assert.Contains("<option value=\"productdetails_top\">", Options(html, "WidgetZoneProductReviews"));
+        Assert.DoesNotContain("footer", Options(html, "WidgetZoneStarRatingProductPage"));
         Assert.Contains("Star rating zone on the product page", html);
     }
 
