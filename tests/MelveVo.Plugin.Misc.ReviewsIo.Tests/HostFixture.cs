@@ -37,6 +37,12 @@ public class HostFixture : IDisposable
 
     public HttpClient Client { get; }
 
+    /// <summary>
+    /// The invitations the review-service stand-in has received for the seeded store
+    /// </summary>
+    public Task<string> ApiInvitationsAsync() =>
+        new HttpClient { BaseAddress = Api.ClientOptions.BaseAddress }.GetStringAsync("product/invitation?store=melvevo-demo&apikey=demo-api-key-123");
+
     public NopDataStore Data => Host.Services.GetRequiredService<NopDataStore>();
 
     public async Task<T> InScopeAsync<T>(Func<IServiceProvider, Task<T>> use)

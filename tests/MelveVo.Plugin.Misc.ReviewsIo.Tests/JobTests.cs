@@ -103,9 +103,6 @@ public class JobTests(HostFixture fixture)
         Assert.Contains("Connection failed: stats/all → OK (200) | product/invitation → ReviewsIo API error 401", html);
     }
 
-    private Task<string> ApiInvitationsAsync() =>
-        new HttpClient { BaseAddress = fixture.Api.ClientOptions.BaseAddress }.GetStringAsync("product/invitation?store=melvevo-demo&apikey=demo-api-key-123");
-
     [Fact]
     public async Task SendOneOrdersInvitationFromTheOrderPage()
     {
@@ -116,7 +113,7 @@ public class JobTests(HostFixture fixture)
         var json = await fixture.PostAsync(Settings + "UploadOrder", ("orderId", order.Id.ToString()));
 
         Assert.Equal("{\"success\":true,\"message\":\"The review invitation has been sent.\"}", json);
-        Assert.Matches($"\"order_id\":\"{order.CustomOrderNumber}\".*\"products\":\\[{{\"sku\":\"TS-001\",\"name\":\"Classic T-Shirt\"}},{{\"sku\":\"WL-002\"", await ApiInvitationsAsync());
+        Assert.Matches($"\"order_id\":\"{order.CustomOrderNumber}\".*\"products\":\\[{{\"sku\":\"TS-001\",\"name\":\"Classic T-Shirt\"}},{{\"sku\":\"WL-002\"", await fixture.ApiInvitationsAsync());
         var page = await fixture.Client.GetStringAsync($"/Admin/Order/Edit/{order.Id}");
         Assert.Contains("Invitation sent with 2 product(s) to invitation", page);
         Assert.Contains("Sent 2 product(s) via invitation.", page);

@@ -100,12 +100,9 @@ public class RuleTests(HostFixture fixture)
 
         Assert.True(outcome.IsSuccess && outcome.TestMode);
         Assert.Contains(fixture.NotesOf(order.Id), n => n.Note.Contains("test mode enabled") && n.Note.Contains("\"sku\": \"TS-001\""));
-        Assert.DoesNotContain($"\"{order.CustomOrderNumber}\"", await ApiInvitationsAsync());
+        Assert.DoesNotContain($"\"{order.CustomOrderNumber}\"", await fixture.ApiInvitationsAsync());
         Assert.False((await HelperAsync(h => h.GetInvitationStateAsync(order))).Sent);
     }
-
-    private Task<string> ApiInvitationsAsync() =>
-        new HttpClient { BaseAddress = fixture.Api.ClientOptions.BaseAddress }.GetStringAsync("product/invitation?store=melvevo-demo&apikey=demo-api-key-123");
 
     [Fact]
     public async Task LegacyEndpointsReportTheOneThatFails()
@@ -121,7 +118,7 @@ public class RuleTests(HostFixture fixture)
         Assert.StartsWith("Product-reviews: ", outcome.Message);
         Assert.DoesNotContain("Merchant-reviews", outcome.Message);
         Assert.Contains(fixture.NotesOf(order.Id), n => n.Note.StartsWith("Reviews.io: Product-reviews: "));
-        Assert.Contains($"\"type\":\"merchant\",\"order_id\":\"{order.CustomOrderNumber}\"", await ApiInvitationsAsync());
+        Assert.Contains($"\"type\":\"merchant\",\"order_id\":\"{order.CustomOrderNumber}\"", await fixture.ApiInvitationsAsync());
         Assert.Equal(outcome.Message, (await HelperAsync(h => h.GetInvitationStateAsync(order))).ExternalId);
     }
 
