@@ -101,11 +101,11 @@ public class Program
                 {
                     var sku = Text(list[i] as JsonObject, "sku");
                     if (sku == null && type == "product") errors.Add($"products[{i}].sku is required");
-                    products.Add(new Product(sku ?? "", Text(list[i] as JsonObject, "name") ?? ""));
+                    var productName = Text(list[i] as JsonObject, "name");
+                    if (productName == null && type == "product") errors.Add($"products[{i}].name is required");
+                    products.Add(new Product(sku ?? "", productName ?? ""));
                 }
             }
-            if (invitations.Any(i => i.Store == s.StoreId && i.Type == type && i.OrderId == orderId))
-                errors.Add($"an invitation for order {orderId} was already received");
             if (errors.Count > 0) return Invalid(errors);
 
             invitations.Enqueue(new Invitation(s.StoreId, type, orderId!, name!, email!,

@@ -108,15 +108,23 @@ public class JobTests(HostFixture fixture)
     {
         await fixture.InstallAsync(HostFixture.UseApi);
         var order = fixture.NewOrder(1, 1, 1, 2);
-        Assert.Contains("Send review invitation", await fixture.Client.GetStringAsync($"/Admin/Order/Edit/{order.Id}"));
-
-        var json = await fixture.PostAsync(Settings + "UploadOrder", ("orderId", order.Id.ToString()));
-
-        Assert.Equal("{\"success\":true,\"message\":\"The review invitation has been sent.\"}", json);
-        Assert.Matches($"\"order_id\":\"{order.CustomOrderNumber}\".*\"products\":\\[{{\"sku\":\"TS-001\",\"name\":\"Classic T-Shirt\"}},{{\"sku\":\"WL-002\"", await fixture.ApiInvitationsAsync());
         var page = await fixture.Client.GetStringAsync($"/Admin/Order/Edit/{order.Id}");
+        Assert.Contains("Send review invitation", page);
+
+        // The order page's button posts the body its script carries
+        Task<string> PressAsync(string page) => fixture.PostAsync(Settings + "UploadOrder",
+            Regex.Match(page, "body: \"([^\"]*)\"").Groups[1].Value.Split('&').Select(p => p.Split('=')).Select(p => (p[0], p[1])).ToArray());
+        var sent = "{\"success\":true,\"message\":\"The review invitation has been sent.\"}";
+
+        Assert.Equal(sent, await PressAsync(page));
+        Assert.Matches($"\"order_id\":\"{order.CustomOrderNumber}\".*\"products\":\\[{{\"sku\":\"TS-001\",\"name\":\"Classic T-Shirt\"}},{{\"sku\":\"WL-002\"", await fixture.ApiInvitationsAsync());
+        page = await fixture.Client.GetStringAsync($"/Admin/Order/Edit/{order.Id}");
         Assert.Contains("Invitation sent with 2 product(s) to invitation", page);
-        Assert.Contains("Sent 2 product(s) via invitation.", page);
+        Assert.Contains("Send again", page);
+
+        Assert.Equal(sent, await PressAsync(page));
+        Assert.Equal(2, Regex.Matches(await fixture.ApiInvitationsAsync(), $"\"order_id\":\"{order.CustomOrderNumber}\"").Count);
+        Assert.Equal(2, fixture.NotesOf(order.Id).Count(n => n.Note == "Sent 2 product(s) via invitation."));
     }
 
     [Fact]

@@ -107,12 +107,11 @@ public class RuleTests(HostFixture fixture)
     [Fact]
     public async Task LegacyEndpointsReportTheOneThatFails()
     {
-        await fixture.InstallAsync(s => { HostFixture.UseApi(s); s.UseLegacyInvitationEndpoints = true; s.LegacySendCompanyInvitation = false; });
-        var order = fixture.NewOrder(1, 1, 1);
-        Assert.True((await SendAsync(order.Id)).IsSuccess);
-
         await fixture.InstallAsync(s => { HostFixture.UseApi(s); s.UseLegacyInvitationEndpoints = true; });
-        var outcome = await SendAsync(order.Id, force: true);
+        var unnamed = fixture.Data.Insert(fixture.Data.Products, new Product { Name = "", Sku = "NN-001" });
+        var order = fixture.NewOrder(1, 1, unnamed.Id);
+
+        var outcome = await SendAsync(order.Id);
 
         Assert.True(outcome.IsError);
         Assert.StartsWith("Product-reviews: ", outcome.Message);
