@@ -56,7 +56,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
             settings.CustomCodeCarousel = ParseTrimmedString(model.CustomCodeCarousel);
             settings.CustomCodeBadge = ParseTrimmedString(model.CustomCodeBadge);
             settings.CustomCodeFloating = ParseTrimmedString(model.CustomCodeFloating);
-            settings.InvitationDelayDays = Math.Clamp(model.InvitationDelayDays, 0, 90);
+            settings.InvitationDelayDays = Math.Clamp(model.InvitationDelayDays, 0, ReviewsIoDefaults.MaxInvitationDelayDays);
             settings.ProductReviewsPerPage = Math.Clamp(model.ProductReviewsPerPage, 1, 50);
             settings.RichSnippetsCacheMinutes = Math.Clamp(model.RichSnippetsCacheMinutes, 5, 1440);
 

@@ -318,12 +318,12 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
                     createdToUtc,
                     model.UploadOrdersIncludeAlreadySent);
 
-                if (uploadResult.Found > 500)
+                if (uploadResult.Found > ReviewsIoDefaults.MaxOrdersPerBulkUpload)
                 {
                     var warningMessage = string.Format(
                         await _localizationService.GetResourceAsync(
                             $"{resourcePrefix}Settings.UploadAllOrders.ConfirmLargeBatch"),
-                        500,
+                        ReviewsIoDefaults.MaxOrdersPerBulkUpload,
                         uploadResult.Found);
                     ShowWarningNotification(warningMessage);
                 }

@@ -403,7 +403,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 var note = $"Reviews.io: product invitation was not sent – {reason}";
                 await WriteOrderNoteAsync(order, note);
 
-                return ReviewsIoInvitationOutcome.Skipped(Truncate(reason, 500));
+                return ReviewsIoInvitationOutcome.Skipped(Truncate(reason, ReviewsIoDefaults.InvitationResultMaxLength));
             }
 
             var orderNumber = !string.IsNullOrWhiteSpace(order.CustomOrderNumber)
@@ -413,7 +413,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
             if (settings.InvitationMethod == InvitationMethod.BccEmail)
                 return await SendSmtpInvitationAsync(order, settings, store, name, email, orderNumber, products);
 
-            var delayDays = Math.Clamp(settings.InvitationDelayDays, 0, 90);
+            var delayDays = Math.Clamp(settings.InvitationDelayDays, 0, ReviewsIoDefaults.MaxInvitationDelayDays);
             var request = new ReviewsIoInvitationRequest
             {
                 Name = name,
@@ -423,7 +423,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 CountryCode = countryCode,
                 TemplateId = NullIfEmpty(settings.TemplateId),
                 DateSend = delayDays > 0
-                    ? DateTime.UtcNow.AddDays(delayDays).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
+                    ? DateTime.UtcNow.AddDays(delayDays).ToString(ReviewsIoDefaults.DateSendFormat, CultureInfo.InvariantCulture)
                     : null,
                 Products = products
             };
@@ -516,8 +516,6 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
         public virtual async Task<ReviewsIoBulkUploadResult> BulkUploadOrdersAsync(DateTime? createdFromUtc, DateTime? createdToUtc, bool includeAlreadySent)
         {
-            const int maxOrdersPerUpload = 500;
-
             var uploadResult = new ReviewsIoBulkUploadResult();
 
             await WriteDebugMessageAsync(
@@ -528,15 +526,15 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 createdToUtc: createdToUtc,
                 osIds: new List<int> { (int)OrderStatus.Pending, (int)OrderStatus.Processing, (int)OrderStatus.Complete },
                 psIds: new List<int> { (int)PaymentStatus.Paid },
-                pageSize: maxOrdersPerUpload);
+                pageSize: ReviewsIoDefaults.MaxOrdersPerBulkUpload);
 
-            if (orders.TotalCount > maxOrdersPerUpload)
+            if (orders.TotalCount > ReviewsIoDefaults.MaxOrdersPerBulkUpload)
             {
                 await WriteDebugMessageAsync(
-                    $"Bulk upload: found {orders.TotalCount} paid orders in the selected period, more than the limit of {maxOrdersPerUpload}. Split the period into smaller parts.");
+                    $"Bulk upload: found {orders.TotalCount} paid orders in the selected period, more than the limit of {ReviewsIoDefaults.MaxOrdersPerBulkUpload}. Split the period into smaller parts.");
 
                 uploadResult.Found = orders.TotalCount;
-                uploadResult.Warnings.Add($"{orders.TotalCount} orders found, but the plugin limit is {maxOrdersPerUpload} per upload. Nothing was uploaded; split the period into smaller parts.");
+                uploadResult.Warnings.Add($"{orders.TotalCount} orders found, but the plugin limit is {ReviewsIoDefaults.MaxOrdersPerBulkUpload} per upload. Nothing was uploaded; split the period into smaller parts.");
                 await LogBulkUploadResultAsync(uploadResult);
 
                 return uploadResult;
@@ -605,14 +603,14 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                         case ReviewsIoInvitationStatus.Skipped:
                             uploadResult.Skipped++;
 
-                            if (uploadResult.Warnings.Count < 20)
+                            if (uploadResult.Warnings.Count < ReviewsIoDefaults.MaxCollectedMessages)
                                 uploadResult.Warnings.Add($"Store {storeId}, order {order.Id}: {outcome.Message}");
 
                             break;
                         default:
                             uploadResult.Failed++;
 
-                            if (uploadResult.Errors.Count < 20)
+                            if (uploadResult.Errors.Count < ReviewsIoDefaults.MaxCollectedMessages)
                                 uploadResult.Errors.Add($"Store {storeId}, order {order.Id}: {outcome.Message}");
 
                             break;
@@ -664,7 +662,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
             await _genericAttributeService.SaveAttributeAsync(
                 order,
                 ReviewsIoDefaults.InvitationResultAttribute,
-                Truncate(error, 500));
+                Truncate(error, ReviewsIoDefaults.InvitationResultMaxLength));
 
             await WriteDebugMessageAsync($"Reviews.io: invitation error for order {order.Id}: {error}");
 
@@ -690,7 +688,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
             await _genericAttributeService.SaveAttributeAsync(
                 order,
                 ReviewsIoDefaults.InvitationResultAttribute,
-                Truncate(resultText, 500));
+                Truncate(resultText, ReviewsIoDefaults.InvitationResultMaxLength));
 
             await WriteOrderNoteAsync(order, note);
 
@@ -896,7 +894,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
             var keySuffix = Sha1($"{settings.Region}|{settings.StoreId}|{skuList}");
             var errorCacheKey = _cacheManager.PrepareKeyForDefaultCache(ReviewsIoDefaults.ProductRatingErrorCacheKey, storeId, keySuffix);
-            errorCacheKey.CacheTime = 5;
+            errorCacheKey.CacheTime = ReviewsIoDefaults.RatingErrorCacheMinutes;
 
             if (await _cacheManager.GetAsync(errorCacheKey, false))
                 return new List<ReviewsIoProductRating>();
@@ -981,9 +979,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 }
             }
 
-            const int maxSkusInRequest = 50;
-
-            return string.Join(",", keys.Take(maxSkusInRequest));
+            return string.Join(",", keys.Take(ReviewsIoDefaults.MaxSkusPerRatingRequest));
         }
 
         private async Task<List<ReviewsIoInvitationProduct>> BuildInvitationProductsAsync(
