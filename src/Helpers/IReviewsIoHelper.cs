@@ -31,9 +31,9 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
         Task<string> GetProductSkuListAsync(Product product, ReviewsIoSettings settings);
 
         /// <summary>
-        /// The tuple gives a sent flag, an optional UTC time and an external id.
+        /// The tuple gives a sent flag, an optional UTC time and the last result saved.
         /// </summary>
-        Task<(bool Sent, DateTime? OnUtc, string ExternalId)> GetInvitationStateAsync(Order order);
+        Task<(bool Sent, DateTime? OnUtc, string LastResult)> GetInvitationStateAsync(Order order);
 
         bool IsPluginEnabled(ReviewsIoSettings settings);
 

@@ -230,14 +230,14 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
             return null;
         }
 
-        public virtual async Task<(bool Sent, DateTime? OnUtc, string ExternalId)> GetInvitationStateAsync(Order order)
+        public virtual async Task<(bool Sent, DateTime? OnUtc, string LastResult)> GetInvitationStateAsync(Order order)
         {
             if (order == null)
                 return (false, null, null);
 
             var sent = await _genericAttributeService.GetAttributeAsync<bool>(order, ReviewsIoDefaults.InvitationSentAttribute);
             var sentOnRaw = await _genericAttributeService.GetAttributeAsync<string>(order, ReviewsIoDefaults.InvitationSentOnUtcAttribute);
-            var endpoint = await _genericAttributeService.GetAttributeAsync<string>(order, ReviewsIoDefaults.InvitationResultAttribute);
+            var lastResult = await _genericAttributeService.GetAttributeAsync<string>(order, ReviewsIoDefaults.InvitationResultAttribute);
 
             DateTime? sentOnUtc = null;
 
@@ -248,7 +248,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 sentOnUtc = DateTime.SpecifyKind(utc, DateTimeKind.Utc);
             }
 
-            return (sent, sentOnUtc, endpoint);
+            return (sent, sentOnUtc, lastResult);
         }
 
         public virtual async Task ProcessOrderEventAsync(Order order, InvitationTrigger trigger)

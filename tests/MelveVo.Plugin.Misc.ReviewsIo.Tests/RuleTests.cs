@@ -118,7 +118,7 @@ public class RuleTests(HostFixture fixture)
         Assert.DoesNotContain("Merchant-reviews", outcome.Message);
         Assert.Contains(fixture.NotesOf(order.Id), n => n.Note.StartsWith("Reviews.io: Product-reviews: "));
         Assert.Contains($"\"type\":\"merchant\",\"order_id\":\"{order.CustomOrderNumber}\"", await fixture.ApiInvitationsAsync());
-        Assert.Equal(outcome.Message, (await HelperAsync(h => h.GetInvitationStateAsync(order))).ExternalId);
+        Assert.Equal(outcome.Message, (await HelperAsync(h => h.GetInvitationStateAsync(order))).LastResult);
     }
 
     [Fact]
