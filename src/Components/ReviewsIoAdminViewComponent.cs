@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Components
             this.reviewsIoHelper = reviewsIoHelper;
         }
 
-        private string Folder(string res) => $"{PluginLog.Folder}/Views/{res}.cshtml";
+        private string GetViewPath(string name) => $"{PluginLog.Folder}/Views/{name}.cshtml";
 
         public async Task<IViewComponentResult> InvokeAsync(string widgetZone, object additionalData = null)
         {
@@ -69,7 +69,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Components
             var (alreadySent, sentOnUtc, lastResult) =
                 await reviewsIoHelper.GetInvitationStateAsync(order);
 
-            var model2 = new OrderEditModel
+            var orderEditModel = new OrderEditModel
             {
                 OrderId = order.Id,
                 AlreadySent = alreadySent,
@@ -80,7 +80,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Components
                 LastResult = lastResult
             };
 
-            return View(Folder("Admin/OrderSend"), model2);
+            return View(GetViewPath("Admin/OrderSend"), orderEditModel);
         }
     }
 }

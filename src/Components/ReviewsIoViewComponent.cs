@@ -213,12 +213,12 @@ public class ReviewsIoViewComponent : NopViewComponent
             };
         }
 
-        var includePpNoGtins =
+        var includeProductReviews =
             _settings.EnableProductReviews &&
             !HasValue(_settings.CustomCodeProductReviews) &&
             isProductDetailsPage;
 
-        if (includePpNoGtins)
+        if (includeProductReviews)
         {
             config["polarisreviews"] = new JObject
             {

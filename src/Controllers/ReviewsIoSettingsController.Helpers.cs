@@ -32,8 +32,8 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
         {
             if (uploadResult.Found == 0)
             {
-                var arg = await _localizationService.GetResourceAsync(resourcePrefix + "lIuUiC uKxYfArOa\u007f{ PjFu");
-                ShowWarningNotification(arg, true);
+                var message = await _localizationService.GetResourceAsync(resourcePrefix + "lIuUiC uKxYfArOa\u007f{ PjFu");
+                ShowWarningNotification(message, true);
                 return;
             }
 
@@ -50,10 +50,10 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
                 text = text + ":A\u007f" + string.Format(str, uploadResult.Skipped);
             }
 
-            string text4 = uploadResult.Errors.FirstOrDefault() ?? uploadResult.Warnings.FirstOrDefault();
-            if (!string.IsNullOrWhiteSpace(text4))
+            string firstMessage = uploadResult.Errors.FirstOrDefault() ?? uploadResult.Warnings.FirstOrDefault();
+            if (!string.IsNullOrWhiteSpace(firstMessage))
             {
-                text = text + ":A\u007f" + text4;
+                text = text + ":A\u007f" + firstMessage;
             }
 
             if (uploadResult.Errors.Any() || uploadResult.Warnings.Any())

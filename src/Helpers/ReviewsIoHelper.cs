@@ -1014,9 +1014,9 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
 
                 var productName = await _localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId);
 
-                var picture = await _pictureService.GetPicturesByProductIdAsync(product.Id, 1);
-                var picturePath = picture.FirstOrDefault() != null
-                    ? (await _pictureService.GetPictureUrlAsync(picture.First(), 0, storeLocation: storeLocation)).Url
+                var pictures = await _pictureService.GetPicturesByProductIdAsync(product.Id, 1);
+                var picturePath = pictures.FirstOrDefault() != null
+                    ? (await _pictureService.GetPictureUrlAsync(pictures.First(), 0, storeLocation: storeLocation)).Url
                     : await _pictureService.GetDefaultPictureUrlAsync(0, storeLocation: storeLocation);
 
                 var seName = await _urlRecordService.GetSeNameAsync(product, 0);
