@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
             if (!_showDebugInfo)
                 return;
 
-            await zendatraLogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task ShowLicenceMessageAsync()

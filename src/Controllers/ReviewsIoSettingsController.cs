@@ -57,7 +57,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
         private readonly TestDataPlugin _testDataPlugin;
         private readonly bool _showDebugInfo;
 
-        private readonly ZENDATRALogger zendatraLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         #endregion
 
@@ -90,7 +90,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
             _logger = logger;
             _testDataPlugin = testDataPlugin;
             _showDebugInfo = pluginSettings.showDebugInfo;
-            this.zendatraLogger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         #endregion
@@ -266,18 +266,18 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public IActionResult ClearLogFile()
         {
-            zendatraLogger.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
             return RedirectToSettings();
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> GetLogFile()
         {
-            var content = await zendatraLogger.ReadAllBytesAsync();
+            var content = await _zendatraLogger.ReadAllBytesAsync();
             if (content == null)
                 return RedirectToSettings();
 
-            return File(content, MimeTypes.TextPlain, _fileProvider.GetFileName(zendatraLogger.GetLogFilePath()));
+            return File(content, MimeTypes.TextPlain, _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
