@@ -716,7 +716,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 return ReviewsIoInvitationOutcome.Skipped(reason);
             }
 
-            var body = ReviewsIoHelper.BuildInvitationEmailBody(name, email, orderNumber, products, settings.TemplateId);
+            var body = BuildInvitationEmailBody(name, email, orderNumber, products, settings.TemplateId);
             var subject = $"{ReviewsIoDefaults.OrderCompletedEmailSubjectPrefix}{orderNumber}{ReviewsIoDefaults.OrderCompletedEmailSubjectSuffix}";
 
             await WriteDebugMessageAsync(
@@ -1112,9 +1112,7 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Helpers
                 builder.AppendLine($"sku:{SanitizeEmailValue(product.Sku)}<br />");
 
             if (!string.IsNullOrWhiteSpace(templateId))
-                builder.AppendLine(products.Any()
-                    ? "template_id:" + SanitizeEmailValue(templateId) + "<br />"
-                    : "template_id:" + SanitizeEmailValue(templateId) + "<br />");
+                builder.AppendLine("template_id:" + SanitizeEmailValue(templateId) + "<br />");
 
             return builder.ToString();
         }
