@@ -70,7 +70,7 @@ public class ReviewsIoPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     {
         await Logger.InstallLocaleResources.InstallAsync();
 
-        var settingService = EngineContext.Current.Resolve<ISettingService>()!;
+        var settingService = EngineContext.Current.Resolve<ISettingService>();
         var settings = new ReviewsIoSettings
         {
             Enabled = false,
@@ -138,9 +138,9 @@ public class ReviewsIoPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             SerialNumber = string.Empty,
             showDebugInfo = false
         };
-        await settingService.SaveSettingAsync(settings)!;
+        await settingService.SaveSettingAsync(settings);
 
-        var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>()!;
+        var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>();
         if (!widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
         {
             widgetSettings.ActiveWidgetSystemNames.Add(PluginDescriptor.SystemName);
@@ -152,12 +152,12 @@ public class ReviewsIoPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
     public override async Task UninstallAsync()
     {
-        var settingService = EngineContext.Current.Resolve<ISettingService>()!;
+        var settingService = EngineContext.Current.Resolve<ISettingService>();
 
         await Logger.InstallLocaleResources.UnInstallAsync(PluginLog.ResourceNameUninstall);
         await settingService.DeleteSettingAsync<ReviewsIoSettings>();
 
-        var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>()!;
+        var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>();
         if (widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
         {
             widgetSettings.ActiveWidgetSystemNames.Remove(PluginDescriptor.SystemName);
