@@ -93,10 +93,10 @@ namespace MelveVo.Plugin.Misc.ReviewsIo.Controllers
         private async Task<IList<string>> ReadXmlTextValuesAsync(string filename)
         {
             var values = new List<string>();
-            string text = _fileProvider.MapPath(PluginLog.Folder + filename);
+            string filePath = _fileProvider.MapPath(PluginLog.Folder + filename);
             try
             {
-                using (XmlTextReader xmlTextReader = new XmlTextReader(text))
+                using (XmlTextReader xmlTextReader = new XmlTextReader(filePath))
                 {
                     xmlTextReader.XmlResolver = null;
                     while (xmlTextReader.Read())
